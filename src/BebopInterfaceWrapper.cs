@@ -61,7 +61,7 @@ namespace Bebop
       public unsafe void setParallelMode (string paraModeP)
       {
          // The converted string is not freed in this method.
-         sbyte* paraChar = sysStringToChar(paraModeP);
+         sbyte* paraChar = getStringToCharPointer(paraModeP);
          setParallelMode_BebopInterface(_interface, paraChar);
       }
 
