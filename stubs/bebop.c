@@ -19,7 +19,7 @@ typedef struct { Variable *first; } BebopVariableCollection;
 
 typedef struct
 {
-   const char *mediator, *parallelMode;
+   const char *mediator;
    Variable *first;
    char *measurement;
 } BebopInterface;
@@ -67,7 +67,6 @@ void setDebugLevel_BebopInterface (BebopInterface *p, int level)
 
 void setParallelMode_BebopInterface (BebopInterface *p, const char *mode)
 {
-   p->parallelMode = mode;
    if (debugLevel >= 1) fprintf(stderr, "bebop: parallel mode %s\n", mode);
 }
 
