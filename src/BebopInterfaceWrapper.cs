@@ -13,7 +13,6 @@ namespace Bebop
       public string Type;
       public int Rows, Cols, Length;
       public int DataStartIndex;
-      public Managed2DVector() { }
    }
 
 
@@ -23,7 +22,6 @@ namespace Bebop
       public string Type;
       public int Length;
       public int DataStartIndex;
-      public ManagedVector() { }
    }
 
 
@@ -33,7 +31,6 @@ namespace Bebop
       public int CodeWordLength, Length;
       public bool IsPacked;
       public bool IsLSB;
-      public ManagedBitVector() { }
    }
 
 
