@@ -116,7 +116,7 @@ namespace Bebop
 
       private unsafe void freeStringToCharPointer (sbyte *c)
       {
-         IntPtr cPtr = new IntPtr ((void *) c);
+         IntPtr cPtr = new IntPtr (c);
          // Only pointers from getStringToCharPointer may be passed here, since FreeHGlobal expects
          // memory from the HGlobal allocator.
          Marshal.FreeHGlobal (cPtr);
